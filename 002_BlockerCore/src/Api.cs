@@ -27,3 +27,9 @@ public sealed class AccountSnapshot
     public ServerFlags? Flags { get; set; }
     public DateTime SyncedUtc { get; set; }
 }
+
+/// <summary>A failed LustManager call. Status 0 = server not reachable, 401 = session expired, else the HTTP status.</summary>
+public sealed class ApiException(string message, int status) : Exception(message)
+{
+    public int Status { get; } = status;
+}

@@ -64,3 +64,6 @@ public static class BrowserPolicy
         return e;
     }
 }
+
+/// <summary>One HKLM registry value: subkey, value name, data and its kind.</summary>
+public sealed record RegEntry(string Key, string Name, object Value, RegistryValueKind Kind);
