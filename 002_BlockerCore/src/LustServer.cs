@@ -209,8 +209,8 @@ public sealed class LustServer
         return new ServerFlags(Has("isUninstall"), Has("isShortFormBlock"), Has("isAccessibility"));
     }
 
-    /// <summary>Sets a partner email (or empty to clear).</summary>
-    public Task AddPartnerAsync(string token, string email, CancellationToken ct = default)
+    /// <summary>Sets a partner email; without one (null or empty) the server's default partner.</summary>
+    public Task AddPartnerAsync(string token, string? email = null, CancellationToken ct = default)
         => Call(HttpMethod.Post, "BlockerPartner/AddPartner", token,
                 string.IsNullOrWhiteSpace(email) ? (object)new { } : new { blockerPartnerEmail = email }, ct);
 
