@@ -2,8 +2,6 @@ using System.Windows;
 
 namespace Blocker.App;
 
-public enum DialogKind { Info, Success, Question, Lock, Error }
-
 /// <summary>Branded dialog replacing MessageBox.
 /// PrimaryText/SecondaryText override the default OK/Cancel (e.g. Exit / Back).</summary>
 public partial class BrandDialog : Window

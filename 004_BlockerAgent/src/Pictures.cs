@@ -505,6 +505,33 @@ namespace Blocker.Agent
             return runs;
         }
 
+        /// <summary>A hash of the picture's content, the same wherever the picture stands, and Ok when
+        /// at least SkinPercent percent of it looks like skin, so it is worth judging.</summary>
+        public static unsafe (long Hash, bool Ok) Probe(BitmapData d, Rectangle r)
+        {
+            // FNV-1a over the size and a 64 by 48 grid of samples placed relative to r, so only the
+            // content counts, not its place. The low two bits of each channel are left out, so faint
+            // noise does not make the same picture new.
+            const ulong Prime = 1099511628211UL;
+            ulong h = 14695981039346656037UL;
+            h = (h ^ (ulong)r.Width) * Prime;
+            h = (h ^ (ulong)r.Height) * Prime;
+            byte* basePtr = (byte*)d.Scan0;
+            for (int gy = 0; gy < 48; gy++)
+            {
+                byte* row = basePtr + (long)(r.Top + (int)(((gy + 0.5) * r.Height) / 48.0)) * d.Stride;
+                for (int gx = 0; gx < 64; gx++)
+                {
+                    byte* p = row + (r.Left + (int)(((gx + 0.5) * r.Width) / 64.0)) * 3;
+                    for (int c = 0; c < 3; c++)
+                    {
+                        h = (h ^ (ulong)(p[c] >> 2)) * Prime;
+                    }
+                }
+            }
+            return ((long)h, SkinShare(d, r) * 100 >= SkinPercent);
+        }
+
         /// <summary>Share of pixels, sampled on a 32 by 24 grid, that look like skin.</summary>
         public static unsafe float SkinShare(BitmapData d, Rectangle r)
         {
