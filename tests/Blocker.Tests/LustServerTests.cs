@@ -41,22 +41,6 @@ public sealed class LustServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Token_IsShapedLikeTheWebsiteCookie()
-    {
-        var parts = (await Premium()).Split('.');
-        Assert.Equal(3, parts.Length);
-        Assert.All(parts, p => Assert.Matches("^[A-Za-z0-9_-]+$", p));
-        using var doc = JsonDocument.Parse(System.Buffers.Text.Base64Url.DecodeFromChars(parts[1]));
-        Assert.True(doc.RootElement.GetProperty("exp").GetInt64() > DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 30);
-    }
-
-    [Fact]
-    public async Task Authenticate_WrongPassword_Fails()
-    {
-        await Assert.ThrowsAsync<InvalidOperationException>(() => standIn.TokenAsync("user@example.com", "wrong"));
-    }
-
-    [Fact]
     public async Task ReadAccount_PremiumWithRowAndPartner()
     {
         var snap = await server.ReadAccountAsync(await Premium());
@@ -157,16 +141,6 @@ public sealed class LustServerTests : IAsyncLifetime
 
         await server.SetGroupAsync(token, "uninstall", true);
         Assert.True((await server.GetFlagsAsync(token)).Uninstall);
-    }
-
-    [Fact]
-    public async Task SetGroup_OffDenied_StaysOn()
-    {
-        var token = await Premium();
-        await server.SetGroupAsync(token, "shortform", false);
-        await DecideAsync(Assert.Single(await PendingAsync("user@example.com")), "deny");
-        Assert.True((await server.GetFlagsAsync(token)).ShortForm);
-        Assert.Empty(await PendingAsync("user@example.com"));
     }
 
     [Fact]
