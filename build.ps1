@@ -1,0 +1,44 @@
+# Builds the installer: out/DranoDex.exe with the programs embedded as payload.zip (see README, Release).
+#   pwsh ./build.ps1 -Version 1.2.0 [-Key release.pem] [-Config setup.config.json]
+# -Key: the release private key (PEM, PKCS#8); payload.zip is signed into payload.sig, which the
+#       guard's update needs when uninstall protection is on. Without it there is no payload.sig.
+# -Config: a setup config (AppConfig JSON) that the installer writes as the first config.json.
+param(
+    [Parameter(Mandatory)] [version] $Version,
+    [string] $Key,
+    [string] $Config
+)
+$ErrorActionPreference = 'Stop'
+$PSNativeCommandUseErrorActionPreference = $true   # a failing dotnet stops the script
+
+$root = $PSScriptRoot
+$part = Join-Path $root '003_part'
+$out = Join-Path $root 'out'
+$stage = Join-Path $out 'payload'
+
+# 1. The three programs, framework-dependent (.NET 10 Desktop Runtime on the PC), into one folder
+if (Test-Path $stage) { Remove-Item $stage -Recurse -Force }
+foreach ($proj in '001_BlockerApp', '004_BlockerAgent', '005_BlockerGuard') {
+    dotnet publish (Join-Path $root $proj) -c Release -r win-x64 --self-contained false -p:Version=$Version -p:WindowsDpapi=true -o $stage
+}
+Remove-Item (Join-Path $stage '*') -Include *.lib, *.xml   # package build files (onnxruntime .lib: 22 MB)
+Copy-Item (Join-Path $root '005_BlockerGuard/keywords.default.json'), (Join-Path $root '005_BlockerGuard/blocklist.default.txt') $stage
+Set-Content (Join-Path $stage 'version.txt') "$Version" -NoNewline
+
+# 2. payload.zip, payload.sig and setup.config.json beside the installer's project
+$zip = Join-Path $part 'payload.zip'
+$sig = Join-Path $part 'payload.sig'
+$cfg = Join-Path $part 'setup.config.json'
+Remove-Item $zip, $sig, $cfg -ErrorAction Ignore   # nothing old rides along
+[IO.Compression.ZipFile]::CreateFromDirectory($stage, $zip)
+if ($Key) {
+    Add-Type -Path (Join-Path $stage 'Blocker.Core.dll')
+    $fs = [IO.File]::OpenRead($zip)
+    try { $signature = [Blocker.Core.UpdatePackage]::Sign($fs, (Get-Content $Key -Raw)) } finally { $fs.Dispose() }
+    Set-Content $sig $signature -NoNewline
+}
+if ($Config) { Copy-Item $Config $cfg }
+
+# 3. The installer, one file, with those embedded
+dotnet publish $part -c Release -r win-x64 --self-contained false -p:PublishSingleFile=true -p:Version=$Version -p:WindowsDpapi=true -o $out
+Write-Host "Built $(Join-Path $out 'DranoDex.exe') (version $Version$(if ($Key) { ', signed' }))"
