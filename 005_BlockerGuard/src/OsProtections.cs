@@ -34,8 +34,9 @@ public sealed class OsProtections(GuardCore core)
             }
             Check("hosts", core.IsEnabled(Settings.AdultSites), on => ApplyHosts(HostsPath, on, core.Blocklist()));
             Check("dns", core.IsEnabled(Settings.Dns), on => ApplyDns(on, core.Config));
+            var extensions = core.ForcedExtensions();
             Check("policy", core.IsEnabled(Settings.BrowserPolicy),
-                on => ApplyPolicy(BrowserPolicy.Build(on, core.ForcedExtensions()), core.ForcedExtensions()));
+                on => ApplyPolicy(BrowserPolicy.Build(on, extensions), extensions));
         }
     }
 
