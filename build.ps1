@@ -2,6 +2,7 @@
 #   pwsh ./build.ps1 -Version 1.2.0 [-Key release.pem] [-Config setup.config.json]
 # -Key: the release private key (PEM, PKCS#8); payload.zip is signed into payload.sig, which the
 #       guard's update needs when uninstall protection is on. Without it there is no payload.sig.
+#       Its public half is written to 002_BlockerCore/update.public.pem and built into the payload.
 # -Config: a setup config (AppConfig JSON) that the installer writes as the first config.json.
 param(
     [Parameter(Mandatory)] [version] $Version,
@@ -16,13 +17,19 @@ $part = Join-Path $root '003_part'
 $out = Join-Path $root 'out'
 $stage = Join-Path $out 'payload'
 
+# 0. With -Key, its public half goes into Blocker.Core: this release's guard takes packages signed with it
+if ($Key) {
+    $ec = [Security.Cryptography.ECDsa]::Create()
+    $ec.ImportFromPem((Get-Content $Key -Raw))
+    Set-Content (Join-Path $root '002_BlockerCore/update.public.pem') $ec.ExportSubjectPublicKeyInfoPem() -NoNewline
+}
+
 # 1. The three programs, framework-dependent (.NET 10 Desktop Runtime on the PC), into one folder
 if (Test-Path $stage) { Remove-Item $stage -Recurse -Force }
 foreach ($proj in '001_BlockerApp', '004_BlockerAgent', '005_BlockerGuard') {
     dotnet publish (Join-Path $root $proj) -c Release -r win-x64 --self-contained false -p:Version=$Version -p:WindowsDpapi=true -o $stage
 }
 Remove-Item (Join-Path $stage '*') -Include *.lib, *.xml   # package build files (onnxruntime .lib: 22 MB)
-Copy-Item (Join-Path $root '005_BlockerGuard/keywords.default.json'), (Join-Path $root '005_BlockerGuard/blocklist.default.txt') $stage
 Set-Content (Join-Path $stage 'version.txt') "$Version" -NoNewline
 
 # 2. payload.zip, payload.sig and setup.config.json beside the installer's project

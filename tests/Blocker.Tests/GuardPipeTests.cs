@@ -119,6 +119,7 @@ public class GuardPipeTests
         public static async Task<GuardRun> StartAsync()
         {
             var g = new GuardRun { Server = await LustManagerStandIn.StartAsync() };
+            Directory.CreateDirectory(Paths.DataDir);   // a machine where the guard has never run
             foreach (var f in Files) File.Delete(f);
             new AppConfig { LustApiBase = g.Server.BaseUrl }.Save();
             g._run = GuardHost.RunAsync(g._cts.Token);
