@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace Blocker.Agent;
 
 /// <summary>
@@ -7,12 +9,24 @@ namespace Blocker.Agent;
 /// </summary>
 internal static class Program
 {
+    private const string Restart = "--restart";
+
     [STAThread]
-    private static void Main()
+    private static void Main(string[] args)
     {
-        // A Local\ name is per session, so a second start in the same session ends here.
+        // A Local\ name is per session, so a second start in the same session ends here. A restart
+        // waits a few seconds for the ending agent to let go of it (abandoned counts as taken).
         using var one = new Mutex(true, @"Local\TeltaTecAgent", out bool first);
+        if (!first && args.Contains(Restart))
+            try { first = one.WaitOne(TimeSpan.FromSeconds(10)); }
+            catch (AbandonedMutexException) { first = true; }
         if (!first) return;
+        // BlurGuard's watchdog ends the agent with exit code 3; a new agent then starts in this session.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            if (Environment.ExitCode == 3)
+                Process.Start(Environment.ProcessPath!, [.. args.Where(a => a != Restart), Restart]);
+        };
         AppDomain.CurrentDomain.UnhandledException += (_, e) => AgentLog.Write("agent: stopped by " + e.ExceptionObject);
         // Per-monitor pixels everywhere, so window rectangles, screen shots and covers agree.
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);

@@ -11,11 +11,12 @@ namespace Blocker.Guard;
 public static class SystemOps
 {
     // Services: while protected, administrators may query and start but not stop, change or
-    // delete them; the default lets them do everything.
+    // delete them; the default lets them do everything. Signed-in users (IU) may query and start
+    // them either way, so the agent can start a stopped guard.
     private const string ServiceDefault =
-        "D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWLOCRRC;;;IU)(A;;CCLCSWLOCRRC;;;SU)";
+        "D:(A;;CCLCSWRPWPDTLOCRRC;;;SY)(A;;CCDCLCSWRPWPDTLOCRSDRCWDWO;;;BA)(A;;CCLCSWRPLOCRRC;;;IU)(A;;CCLCSWLOCRRC;;;SU)";
     private const string ServiceLocked =
-        "D:(A;;CCLCSWRPWPDTLOCRRCWD;;;SY)(A;;CCLCSWRPLOCRRC;;;BA)(A;;CCLCSWLOCRRC;;;IU)(A;;CCLCSWLOCRRC;;;SU)";
+        "D:(A;;CCLCSWRPWPDTLOCRRCWD;;;SY)(A;;CCLCSWRPLOCRRC;;;BA)(A;;CCLCSWRPLOCRRC;;;IU)(A;;CCLCSWLOCRRC;;;SU)";
 
     public static void SetServiceProtection(bool on)
     {
