@@ -22,10 +22,6 @@ public partial class MainWindow : Window
 {
     /// <summary>The navigation's pages, in order; "nav." + name is each one's label.</summary>
     static readonly string[] Pages = ["dash", "prot", "kw", "req", "partner", "log", "set"];
-    static readonly string[] ContentGroup =
-        [Settings.Dns, Settings.AdultSites, Settings.BrowserPolicy, Settings.Keywords, Settings.AdultBlur];
-    static readonly string[] ShortGroup =
-        [Settings.YouTubeShorts, Settings.FacebookReels, Settings.InstagramReels, Settings.TikTok];
 
     readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(5) };
     GuardState? _state;     // the last answer to `state`; null until the guard first answers
@@ -85,12 +81,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Draws the banner, the navigation and one page; without a page, the one the state
-    /// calls for (nothing but the banner while the guard has never answered).</summary>
+    /// calls for (nothing but the banner while the guard has never answered). Signed out, the
+    /// sign-in page can open Settings, still without the navigation.</summary>
     void Draw(string? page = null)
     {
         page ??= _state == null ? (_down ? "" : "loading") : _state.SignedIn ? _page : "login";
-        if (Pages.Contains(page)) _page = page;
-        NavPane.Visibility = Pages.Contains(page) ? Visibility.Visible : Visibility.Collapsed;
+        bool nav = Pages.Contains(page) && _state?.SignedIn == true;
+        if (nav) _page = page;
+        NavPane.Visibility = nav ? Visibility.Visible : Visibility.Collapsed;
         foreach (RadioButton r in NavList.Children)
         {
             r.Content = T("nav." + r.Tag);
@@ -126,6 +124,8 @@ public partial class MainWindow : Window
         t.Inlines.Add(create);
         p.Children.Add(t);
         if (_signing) p.Children.Add(Text(T("login.signing"), brush: "Brand"));
+        // Language, theme and Test connection, before signing in.
+        p.Children.Add(Btn(T("nav.set"), () => { Draw("set"); return Task.CompletedTask; }));
         return p;
     }
 
@@ -152,7 +152,8 @@ public partial class MainWindow : Window
         var st = _state ?? new();
         var p = Stack(Heading(T("prot.title")));
         if (st.Locked) p.Children.Add(Note(T("prot.locked"), "Brand"));
-        foreach (var (group, settings) in new[] { ("group.content", ContentGroup), ("group.short", ShortGroup) })
+        foreach (var (group, settings) in new[]
+                 { ("group.content", ServerGroups.AccessibilitySettings), ("group.short", ServerGroups.ShortFormSettings) })
             p.Children.Add(Card([Text(T(group), 16, true), Text(T(group + ".d"), 12, brush: "Muted"),
                 .. settings.Select(s => Switch(s, st.Toggles.GetValueOrDefault(s, true), "s." + s))]));
         p.Children.Add(Card(Switch(Settings.Uninstall, st.UninstallProtected, "uninstall.title",
@@ -253,7 +254,7 @@ public partial class MainWindow : Window
         {
             prefs.Lang = Localizer.Lang = v;
             prefs.Save();
-            Draw();
+            Draw("set");
         }, ("en", "English"), ("bn", "বাংলা"));
 
         var service = Text("", 13, brush: "Muted");
@@ -268,7 +269,9 @@ public partial class MainWindow : Window
             Card(Text(T("srv.title"), 16, true), Pair(T("srv.app"), AppConfig.Load().LustApiBase),
                 Text(T("srv.service"), brush: "Muted"), service, Btn(T("srv.test"), Test)),
             Card(Text(T("set.privacy"), bold: true), Text(T("set.privacy.t"), 12, brush: "Muted")),
-            Card(Btn(T("set.signout"), SignOut)),
+            // Signed out, this page was opened from the sign-in page and leads back to it.
+            Card(_state?.SignedIn == true ? Btn(T("set.signout"), SignOut)
+                : Btn(T("login.btn"), () => { Draw("login"); return Task.CompletedTask; }, primary: true)),
             Card(Text(T("set.uninstall"), 16, true), Text(T("set.uninstall.t"), 12, brush: "Muted"),
                 Btn(T("set.uninstall.btn"), () => { Uninstall(); return Task.CompletedTask; })));
     }
@@ -337,7 +340,7 @@ public partial class MainWindow : Window
         if (_state?.UninstallProtected == true) { Locked("uninstall.blocked.title", "uninstall.blocked."); return; }
         var exe = Path.Combine(AppContext.BaseDirectory, "DranoDex.exe");
         if (!File.Exists(exe)) { Error(T("uninstaller.missing")); return; }
-        try { Process.Start(new ProcessStartInfo(exe, "--uninstall") { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo(exe, "--uninstall") { UseShellExecute = true, Verb = "runas" }); }
         catch (Exception ex) { Error(T("err"), ex.Message); }   // e.g. the elevation prompt was declined
     }
 
@@ -398,8 +401,9 @@ public partial class MainWindow : Window
 
     // ---- self-tests ----
 
-    /// <summary>Builds every page in both languages from a sample state; "OK", or one line naming
-    /// each page that threw and each text key missing from the Localizer.</summary>
+    /// <summary>Builds every page in both languages from a sample state, and the Settings page the
+    /// sign-in page's link opens signed out; "OK", or one line naming each page that threw and each
+    /// text key missing from the Localizer.</summary>
     public string SelfTest()
     {
         var fails = new List<string>();
@@ -409,10 +413,12 @@ public partial class MainWindow : Window
             foreach (var lang in new[] { "en", "bn" })
             {
                 Localizer.Lang = lang;
-                foreach (var p in Pages.Append("login"))
+                foreach (var (p, signedIn) in Pages.Append("login").Select(p => (p, true)).Append(("set", false)))
                 {
+                    _state!.SignedIn = signedIn;
                     try { Draw(p); UpdateLayout(); }
-                    catch (Exception ex) { fails.Add($"{lang}/{p}: {ex.GetType().Name} {ex.Message}"); }
+                    catch (Exception ex)
+                    { fails.Add($"{lang}/{p}{(signedIn ? "" : " signed out")}: {ex.GetType().Name} {ex.Message}"); }
                 }
             }
         });
@@ -433,12 +439,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Renders each page, drawn from the sample state, to PREFIX{lang}-{max|normal}-{page}.png,
-    /// as BrandDialog.Snapshot does.</summary>
+    /// as BrandDialog.Snapshot does, and through it the lock dialog Locked shows a premium account
+    /// to PREFIX{lang}-{max|normal}-dialog.png.</summary>
     public void Shots(string prefix, bool maximized, string lang)
     {
         var dir = Path.GetDirectoryName(Path.GetFullPath(prefix + "x"));
         if (dir != null) Directory.CreateDirectory(dir);
         var state = WindowState;
+        var mode = maximized ? "max" : "normal";
         WindowState = maximized ? WindowState.Maximized : WindowState.Normal;
         WithSample(() =>
         {
@@ -451,9 +459,11 @@ public partial class MainWindow : Window
                 bmp.Render(this);
                 var enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bmp));
-                using var fs = File.Create($"{prefix}{lang}-{(maximized ? "max" : "normal")}-{p}.png");
+                using var fs = File.Create($"{prefix}{lang}-{mode}-{p}.png");
                 enc.Save(fs);
             }
+            BrandDialog.Snapshot($"{prefix}{lang}-{mode}-dialog.png", T("uninstall.blocked.title"),
+                T("uninstall.blocked.premium"), DialogKind.Lock, T("dlg.openprot"), T("dlg.close"), null);
         });
         WindowState = state;
     }

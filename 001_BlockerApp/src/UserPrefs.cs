@@ -25,8 +25,9 @@ public sealed class UserPrefs
         catch { return new(); }
     }
 
-    /// <summary>Writes camelCase ("lang", "theme"). A file that can't be written keeps the choice
-    /// for this run only.</summary>
+    /// <summary>Writes camelCase ("lang", "theme"). A file that can't be written loses the choice:
+    /// a language already set in Localizer.Lang holds for this run, but App.ApplyTheme reads the
+    /// file again and keeps the old theme.</summary>
     public void Save()
     {
         try
