@@ -422,8 +422,8 @@ public sealed class KeywordMatcher
     }
 
     /// <summary>
-    /// Only windows from k-tol to k letters long are tried. A text with an extra letter in it is
-    /// therefore never fuzzy-matched.
+    /// Windows from k-tol to k+tol letters long are tried, so missing, changed and extra letters
+    /// all count as edits.
     /// </summary>
     private static bool FuzzyContains(string text, string kw, int tol, List<bool> starts, List<bool> ends,
         List<bool> ordinary)
@@ -433,7 +433,7 @@ public sealed class KeywordMatcher
         {
             // The first letter must match exactly and a word must start there.
             if (text[i] != kw[0] || !starts[i]) continue;
-            for (int e = k - tol; e <= k; e++)
+            for (int e = k - tol; e <= k + tol; e++)
             {
                 if (i + e > text.Length) break;
                 // first and last letters must match; with two edits, also the second

@@ -204,6 +204,9 @@ public sealed class LustServer
     public async Task<ServerFlags> GetFlagsAsync(string token, CancellationToken ct = default)
     {
         var r = await Call(HttpMethod.Post, "BlockerPartner/UserBlockerStatus", token, ct: ct);
+        // No result object is what an account without a blocker row gets: the same "not found"
+        // that ReadAccountAsync records as null flags.
+        if (r.ValueKind != JsonValueKind.Object) throw new ApiException("Blocker settings not found for this account.", 404);
         // A flag missing or not strictly true is read as off.
         bool Has(string n) => r.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.True;
         return new ServerFlags(Has("isUninstall"), Has("isShortFormBlock"), Has("isAccessibility"));

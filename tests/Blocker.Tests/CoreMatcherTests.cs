@@ -55,8 +55,8 @@ public class CoreMatcherTests
     [InlineData("teraboxlink", "terbxlink", true)]
     [InlineData("teraboxlink", "trbxlink", false)]
     [InlineData("xvideos", "xvidoes", false)]
-    // no extra letter; first and last letters exact; whole words
-    [InlineData("xhamster", "xhamsxter", false)]
+    // an extra letter is one edit; first and last letters exact; whole words
+    [InlineData("xhamster", "xhamsxter", true)]
     [InlineData("stripchat", "stripchta", false)]
     [InlineData("xhamster", "the xhamstr site", true)]
     [InlineData("xhamster", "myxhamstr", false)]

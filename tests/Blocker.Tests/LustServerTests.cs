@@ -71,6 +71,25 @@ public sealed class LustServerTests : IAsyncLifetime
         Assert.Null(snap.PackageId);
     }
 
+    /// <summary>A server that answers each call with the body given for its path.</summary>
+    private sealed class Answers(Func<string, string> body) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(body(r.RequestUri!.AbsolutePath)) });
+    }
+
+    [Fact]
+    public async Task ReadAccount_StatusWithNullResult_HasNoFlags()
+    {
+        using var fake = new HttpClient(new Answers(path => path.EndsWith("GetCurrentLoginInformations")
+            ? """{ "result": { "user": { "id": 7, "emailAddress": "new@example.com" } }, "success": true }"""
+            : """{ "result": null, "success": true }"""));
+        var snap = await new LustServer(fake, "http://localhost").ReadAccountAsync("token");
+        Assert.Equal("new@example.com", snap.Email);
+        Assert.False(snap.HasBlockerRow);
+        Assert.Null(snap.Flags);
+    }
+
     [Fact]
     public async Task GetFlags_WithoutRow_SaysNotFound()
     {
