@@ -209,9 +209,9 @@ internal sealed class BlurGuard
         _shown = true;
         _ui.BeginInvoke(() =>
         {
-            // Runs on the UI thread later; if every overlay ended hidden, the next empty look
-            // skips the UI call.
-            if (!Apply(onScreen)) _shown = false;
+            // Runs on the UI thread later, in order, so the last Apply's answer stands: if every
+            // overlay ended hidden, the next empty look skips the UI call.
+            _shown = Apply(onScreen);
         });
     }
 

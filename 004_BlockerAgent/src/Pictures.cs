@@ -297,7 +297,7 @@ namespace Blocker.Agent
                 bool vertical = side < 2;
                 // Growth over flat lines is capped at a third of the strip's length, and never
                 // less than Cell. A 90-pixel-tall rectangle can gain 30 columns on each side.
-                int limit = Math.Max(Cell, (vertical ? r.Width : r.Height) / 3);
+                int limit = Math.Max(Cell, (vertical ? r.Height : r.Width) / 3);
                 for (int i = 0; i < limit; i++)
                 {
                     var strip = Strip(ref r, side);
