@@ -187,8 +187,15 @@ public sealed class GuardCore
             // blocked while uninstall protection holds.
             if (UninstallProtected)
                 return Fail("Uninstall protection is ON, so you can't sign out. Turn Uninstall protection OFF first (Premium: your partner must approve).");
-            try { File.Delete(Paths.Token); } catch { }
+            try { File.Delete(Paths.Token); }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
+            {
+                _log.Error(ex, "Session could not be removed");
+                return Fail("Could not sign out on this PC. Please restart the PC and try again.");
+            }
             _d.Snapshot = null;
+            // Signed out, the data folder lock is no longer needed; the next round lifts it.
+            _protectionsDirty = true;
             Save();
             Activity("Signed out");
         }
