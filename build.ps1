@@ -2,7 +2,7 @@
 #   pwsh ./build.ps1 -Version 1.2.0 [-Key release.pem] [-Config setup.config.json]
 # -Key: the release private key (PEM, PKCS#8); payload.zip is signed into payload.sig, which the
 #       guard's update needs when uninstall protection is on. Without it there is no payload.sig.
-#       Its public half is written to 002_BlockerCore/update.public.pem and built into the payload.
+#       Its public half is written to Blocker.Core/update.public.pem and built into the payload.
 # -Config: a setup config (AppConfig JSON) that the installer writes as the first config.json.
 param(
     [Parameter(Mandatory)] [version] $Version,
@@ -13,7 +13,7 @@ $ErrorActionPreference = 'Stop'
 $PSNativeCommandUseErrorActionPreference = $true   # a failing dotnet stops the script
 
 $root = $PSScriptRoot
-$part = Join-Path $root '003_part'
+$part = Join-Path $root 'Blocker.Setup'
 $out = Join-Path $root 'out'
 $stage = Join-Path $out 'payload'
 
@@ -21,12 +21,12 @@ $stage = Join-Path $out 'payload'
 if ($Key) {
     $ec = [Security.Cryptography.ECDsa]::Create()
     $ec.ImportFromPem((Get-Content $Key -Raw))
-    Set-Content (Join-Path $root '002_BlockerCore/update.public.pem') $ec.ExportSubjectPublicKeyInfoPem() -NoNewline
+    Set-Content (Join-Path $root 'Blocker.Core/update.public.pem') $ec.ExportSubjectPublicKeyInfoPem() -NoNewline
 }
 
 # 1. The three programs, framework-dependent (.NET 10 Desktop Runtime on the PC), into one folder
 if (Test-Path $stage) { Remove-Item $stage -Recurse -Force }
-foreach ($proj in '001_BlockerApp', '004_BlockerAgent', '005_BlockerGuard') {
+foreach ($proj in 'Blocker.App', 'Blocker.Agent', 'Blocker.Guard') {
     dotnet publish (Join-Path $root $proj) -c Release -r win-x64 --self-contained false -p:Version=$Version -p:WindowsDpapi=true -o $stage
 }
 Remove-Item (Join-Path $stage '*') -Include *.lib, *.xml   # package build files (onnxruntime .lib: 22 MB)
