@@ -219,7 +219,7 @@ public partial class MainWindow : Window
     {
         bool premium = _state?.IsPremium == true;
         var box = Stack();
-        Fill(box, new PipeRequest { Cmd = PipeCommands.Partner, Text = PipeCommands.PGet }, a => a.Partner switch
+        Fill(box, new PipeRequest { Cmd = PipeCommands.Partner, Text = PipeCommands.PartnerGet }, a => a.Partner switch
         {
             { Status: "Active" or "Pending" } d => [
                 Text(T(d.Status == "Active" ? "partner.active" : "partner.pending"), 12, brush: "Ok"),
@@ -322,7 +322,7 @@ public partial class MainWindow : Window
 
     async Task AddPartner()
     {
-        if (await Do(new PipeRequest { Cmd = PipeCommands.Partner, Text = PipeCommands.PAdd }) != null)
+        if (await Do(new PipeRequest { Cmd = PipeCommands.Partner, Text = PipeCommands.PartnerAdd }) != null)
             await RefreshAsync(true);
     }
 

@@ -636,16 +636,16 @@ public sealed class KeywordMatcher
             from = at;
             int end = at + kCompact.Length;
             int pos = 0;
-            bool firstTouched = false, lastTouched = false, untouchedOrdinary = true;
+            bool firstTouched = false, lastTouched = false, allOrdinary = true;
             foreach (string token in words)
             {
                 int t0 = pos, t1 = pos + token.Length;
                 pos = t1;
                 if (t0 == at) firstTouched = true;
                 if (t1 == end) lastTouched = true;
-                if (t1 > at && t0 < end && !IsOrdinaryToken(token)) untouchedOrdinary = false;
+                if (t1 > at && t0 < end && !IsOrdinaryToken(token)) allOrdinary = false;
             }
-            if (firstTouched && lastTouched && !untouchedOrdinary) return false;
+            if (firstTouched && lastTouched && !allOrdinary) return false;
             // Moves forward one character from the last hit, so overlapping occurrences are also
             // checked.
             from++;
@@ -661,29 +661,29 @@ public sealed class KeywordMatcher
     {
         // The keyword is split into runs of the same character. For example, "sexx" gives s1, e1,
         // x2.
-        var kw2 = new List<(char c, int n)>();
+        var kwRuns = new List<(char c, int n)>();
         foreach (char ch in kw)
-            if (kw2.Count > 0 && kw2[^1].c == ch) kw2[^1] = (ch, kw2[^1].n + 1);
-            else kw2.Add((ch, 1));
-        var text2 = new List<(char c, int n)>();
+            if (kwRuns.Count > 0 && kwRuns[^1].c == ch) kwRuns[^1] = (ch, kwRuns[^1].n + 1);
+            else kwRuns.Add((ch, 1));
+        var textRuns = new List<(char c, int n)>();
         foreach (char ch in text)
-            if (text2.Count > 0 && text2[^1].c == ch) text2[^1] = (ch, text2[^1].n + 1);
-            else text2.Add((ch, 1));
-        for (int start = 0; start + kw2.Count <= text2.Count; start++)
+            if (textRuns.Count > 0 && textRuns[^1].c == ch) textRuns[^1] = (ch, textRuns[^1].n + 1);
+            else textRuns.Add((ch, 1));
+        for (int start = 0; start + kwRuns.Count <= textRuns.Count; start++)
         {
-            bool ok = true, gapped = false, twoGapBoundary = false;
-            for (int i = 0; ok && i < kw2.Count; i++)
+            bool ok = true, stretched = false, stretchedToThree = false;
+            for (int i = 0; ok && i < kwRuns.Count; i++)
             {
-                ok = text2[start + i].c == kw2[i].c && text2[start + i].n >= kw2[i].n;
-                if (text2[start + i].n > kw2[i].n)
+                ok = textRuns[start + i].c == kwRuns[i].c && textRuns[start + i].n >= kwRuns[i].n;
+                if (textRuns[start + i].n > kwRuns[i].n)
                 {
-                    if (text2[start + i].n >= 3) twoGapBoundary = true;
-                    if (!edgesFree || (i != 0 && i != kw2.Count - 1)) gapped = true;
+                    if (textRuns[start + i].n >= 3) stretchedToThree = true;
+                    if (!edgesFree || (i != 0 && i != kwRuns.Count - 1)) stretched = true;
                 }
             }
             // For kw "sex" without edgesFree, "sexx" is rejected because the x run grew only to 2,
             // while "sexxx" is accepted because it grew to 3.
-            if (ok && tight && gapped && !twoGapBoundary) ok = false;
+            if (ok && tight && stretched && !stretchedToThree) ok = false;
             if (ok) return true;
         }
         return false;

@@ -20,19 +20,19 @@ public static class PipeCommands
     public const string Request = "request";
     public const string Requests = "requests";
     public const string Apply = "apply";
-
-    /// <summary>
-    /// Short names like "get" and "add" are shared text; only the constant names tell their use
-    /// apart.
-    /// </summary>
     public const string Log = "log";
     public const string Sync = "sync";
     public const string ReportMatch = "match";
     public const string Partner = "partner";
     public const string Ping = "ping";
     public const string Update = "update";
-    public const string PGet = "get";
-    public const string PAdd = "add";
+
+    /// <summary>
+    /// Short names like "get" and "add" are shared text; only the constant names tell their use
+    /// apart.
+    /// </summary>
+    public const string PartnerGet = "get";
+    public const string PartnerAdd = "add";
 }
 
 /// <summary>

@@ -12,7 +12,7 @@ public static class ServerSync
     {
         List<string> changed = [];
         // Only these two groups are mirrored; other toggles are left as they are.
-        foreach (string group in new[] { "shortform", "accessibility" })
+        foreach (string group in new[] { ServerGroups.ShortForm, ServerGroups.Accessibility })
         {
             bool on = ServerGroups.Get(f, group);
             foreach (string name in ServerGroups.Members(group))
@@ -46,7 +46,7 @@ public static class ServerSync
             // null axis falls to false.
             bool approve = r.Group switch
             {
-                "uninstall" or "shortform" or "accessibility"
+                ServerGroups.Uninstall or ServerGroups.ShortForm or ServerGroups.Accessibility
                     when flags is not null => !ServerGroups.Get(flags, r.Group),
                 "keyword" when keywords is not null
                     => keywords.All(k => k.Id != r.KeywordId),

@@ -20,11 +20,11 @@ public static class UpdatePackage
     /// resource is absent (then updates are unavailable).</summary>
     public static string? BuiltInPublicKey()
     {
-        using System.IO.Stream? s = typeof(UpdatePackage).Assembly
+        using Stream? s = typeof(UpdatePackage).Assembly
             .GetManifestResourceStream("update.public.pem");
         if (s is null)
             return null;
-        using System.IO.StreamReader r = new(s);
+        using StreamReader r = new(s);
         string pem = r.ReadToEnd();
         // A blank resource is treated like a missing one, so updates stay unavailable.
         return string.IsNullOrWhiteSpace(pem) ? null : pem;

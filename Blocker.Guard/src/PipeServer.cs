@@ -78,7 +78,7 @@ public sealed class PipeServer(GuardCore core, OsProtections protections)
         PipeCommands.Log => new PipeResponse { Ok = true, Log = core.ActivityLog() },
         PipeCommands.Sync => await core.SyncAsync(),
         PipeCommands.ReportMatch => Match(),
-        PipeCommands.Partner => await core.PartnerAsync(r.Text ?? PipeCommands.PGet, null),
+        PipeCommands.Partner => await core.PartnerAsync(r.Text ?? PipeCommands.PartnerGet, null),
         PipeCommands.Ping => await core.PingAsync(),
         PipeCommands.Update => Updater.Handle(r.Text, r.Token),
         _ => new PipeResponse { Ok = false, Error = "Unknown command" },
