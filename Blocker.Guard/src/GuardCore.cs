@@ -30,12 +30,12 @@ public sealed class GuardCore
     {
         // Refuse to send the token over an unencrypted connection (unless talking
         // to a local dev server). This also protects a wrongly edited config.json.
-        if (!Uri.TryCreate(_cfg.LustApiBase, UriKind.Absolute, out var _apiUri)
-            || (_apiUri.Scheme != "https" && !_apiUri.IsLoopback))
+        if (!Uri.TryCreate(_cfg.LustApiBase, UriKind.Absolute, out var apiUri)
+            || (apiUri.Scheme != "https" && !apiUri.IsLoopback))
             throw new InvalidOperationException("LustApiBase must be https (or localhost for development).");
         _server = new LustServer(_http, _cfg.LustApiBase);
         _d = Load();
-        _clock = new MonotonicClock(_d.LastSeenUtc, null);
+        _clock = new MonotonicClock(_d.LastSeenUtc);
         // Seeds only when no default list was persisted; a missing or bad keywords.default.json
         // leaves it empty and it is tried again on the next start.
         if (_d.DefaultKeywords.Count == 0) SeedDefaultKeywords();
@@ -46,9 +46,9 @@ public sealed class GuardCore
     {
         try
         {
-            var protectedText = SecureStore.ReadString(Paths.Settings);
-            if (protectedText != null)
-                return JsonSerializer.Deserialize<PersistedData>(protectedText, Signing.Json)
+            var json = SecureStore.ReadString(Paths.Settings);
+            if (json != null)
+                return JsonSerializer.Deserialize<PersistedData>(json, Signing.Json)
                        ?? new PersistedData();
         }
         catch (Exception ex) { Log.Warning(ex, "Settings could not be read; starting with defaults."); }
@@ -126,7 +126,7 @@ public sealed class GuardCore
             var a = _d.Snapshot;
             return new GuardState
             {
-                Version = Blocker.Core.UpdatePackage.InstalledVersion(AppContext.BaseDirectory).ToString(),
+                Version = UpdatePackage.InstalledVersion(AppContext.BaseDirectory).ToString(),
                 SignedIn = a != null || Token != null,
                 Email = a?.Email ?? "", Name = a?.Name ?? "",
                 PackageId = a?.PackageId, IsPremium = a?.IsPremium ?? false,
@@ -149,7 +149,7 @@ public sealed class GuardCore
     public async Task<PipeResponse> LoginAsync(string token)
     {
         AccountSnapshot account;
-        try { account = await _server.ReadAccountAsync(token, default); }
+        try { account = await _server.ReadAccountAsync(token); }
         catch (ApiException ex) { return Fail(ex.Message); }
 
         lock (_gate)
@@ -362,9 +362,9 @@ public sealed class GuardCore
         if (premium)
         {
             if (!on) return Needs();
-            try { if (token != null) await _server.SetGroupAsync(token, "uninstall", true); }
+            try { if (token != null) await _server.SetGroupAsync(token, ServerGroups.Uninstall, true); }
             catch (ApiException ex) when (ex.Status != 401)
-            { lock (_gate) _d.PendingEnable.Add("uninstall"); }
+            { lock (_gate) _d.PendingEnable.Add(ServerGroups.Uninstall); }
             lock (_gate) { Activity("Uninstall protection turned on"); Save(); }
             await SyncAsync();
         }
@@ -377,7 +377,7 @@ public sealed class GuardCore
 
     public async Task<PipeResponse> SetToggleAsync(string setting, bool on)
     {
-        if (setting == "uninstall") return await SetUninstallProtectionAsync(on);
+        if (setting == Settings.Uninstall) return await SetUninstallProtectionAsync(on);
         if (!Settings.Toggles.Contains(setting)) return Fail("Unknown setting.");
         var group = ServerGroups.GroupOf(setting);
         var token = Token;
@@ -408,7 +408,7 @@ public sealed class GuardCore
     {
         var token = Token;
         if (token == null) return Fail("Please sign in first.");
-        var group = setting == "uninstall" ? "uninstall" : ServerGroups.GroupOf(setting);
+        var group = setting == Settings.Uninstall ? ServerGroups.Uninstall : ServerGroups.GroupOf(setting);
         if (group == null) return Fail("Unknown setting.");
         try { await _server.SetGroupAsync(token, group, false); }
         catch (ApiException ex) { return Fail(ex.Message); }
@@ -416,7 +416,7 @@ public sealed class GuardCore
         {
             // A repeated request for the same pending group bumps SendCount instead of adding a
             // second entry.
-            var dup = _d.Requests.FirstOrDefault(r => r.Group == group && r.Status == "Pending");
+            var dup = _d.Requests.FirstOrDefault(r => r.Group == group && r.Status == RequestStatus.Pending);
             if (dup != null) dup.SendCount++;
             else _d.Requests.Add(new LocalRequest { Id = _d.NextRequestId++, Group = group,
                 Label = GroupLabel(group), CreatedUtc = DateTime.UtcNow });
@@ -427,9 +427,9 @@ public sealed class GuardCore
 
     private static string GroupLabel(string group) => group switch
     {
-        "uninstall" => "Uninstall TeltaTec Blocker",
-        "shortform" => "Short videos (YouTube Shorts, Facebook/Instagram Reels, TikTok)",
-        "accessibility" => "Content protection (DNS, websites, browser policy, keywords, blur)",
+        ServerGroups.Uninstall => "Uninstall TeltaTec Blocker",
+        ServerGroups.ShortForm => "Short videos (YouTube Shorts, Facebook/Instagram Reels, TikTok)",
+        ServerGroups.Accessibility => "Content protection (DNS, websites, browser policy, keywords, blur)",
         _ => group,
     };
 
@@ -502,7 +502,7 @@ public sealed class GuardCore
         lock (_gate)
         {
             var dup = _d.Requests.FirstOrDefault(r => r.Group == "keyword" && r.KeywordId == kw.Id
-                                                      && r.Status == "Pending");
+                                                      && r.Status == RequestStatus.Pending);
             if (dup != null) dup.SendCount++;
             else _d.Requests.Add(new LocalRequest { Id = _d.NextRequestId++, Group = "keyword", KeywordId = kw.Id, Label = "Delete keyword", CreatedUtc = DateTime.UtcNow });
             Save(); Activity("Request sent to your partner: delete a keyword");
@@ -516,7 +516,7 @@ public sealed class GuardCore
         if (token == null) return Fail("Please sign in first.");
         try
         {
-            if (action == "add")
+            if (action == PipeCommands.PartnerAdd)
             {
                 // The email argument is discarded so this call always enrolls the partner for the
                 // signed-in account.
@@ -535,7 +535,7 @@ public sealed class GuardCore
         {
             var snap = _d.Snapshot;
             return new PipeResponse { Ok = true, Partner = new PartnerDto
-                { Status = snap?.HasBlockerRow == true ? "Active" : "None",
+                { Status = snap?.HasBlockerRow == true ? PartnerStatus.Active : PartnerStatus.None,
                   PartnerEmail = snap?.PartnerEmail } };
         }
     }
