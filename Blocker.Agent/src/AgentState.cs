@@ -46,7 +46,7 @@ internal sealed class AgentState
     {
         while (!ct.IsCancellationRequested)
         {
-            var answer = await Ask(new PipeRequest { Cmd = "state" });
+            var answer = await Ask(new PipeRequest { Cmd = PipeCommands.State });
             Trace.Log("sync: " + (answer is null ? "no answer" : answer.State is null ? "answer without state" : $"{answer.State.Keywords.Count} words"));
             if (answer?.State is GuardState st)
             {
@@ -82,7 +82,7 @@ internal sealed class AgentState
     {
         try
         {
-            var psi = new ProcessStartInfo("sc.exe", "start TeltaTecGuard") { CreateNoWindow = true, UseShellExecute = false };
+            var psi = new ProcessStartInfo("sc.exe", "start " + Paths.ServiceName) { CreateNoWindow = true, UseShellExecute = false };
             using var p = Process.Start(psi);
             p?.WaitForExit(5000);
             Trace.Log("sync: asked Windows to start the service");
@@ -106,5 +106,5 @@ internal sealed class AgentState
     }
 
     /// <summary>Tells the service a picture was covered. Nothing waits for the answer.</summary>
-    public static void ReportBlocked() => _ = Ask(new PipeRequest { Cmd = "match" });
+    public static void ReportBlocked() => _ = Ask(new PipeRequest { Cmd = PipeCommands.ReportMatch });
 }

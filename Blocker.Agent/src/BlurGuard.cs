@@ -126,7 +126,7 @@ internal sealed class BlurGuard
     {
         // Cleared first, so an early return never leaves the loop on the fast 15 ms wait.
         _more = false;
-        if (!_state.Enabled("blur") || ForceBlur.Trusted)
+        if (!_state.Enabled(Settings.AdultBlur) || ForceBlur.Trusted)
         {
             HideAll();
             return;

@@ -215,17 +215,17 @@ namespace Blocker.Agent
                     }
                 }
 
-                int ww = (maxX - minX + 1) * Cell;
-                int wh = (maxY - minY + 1) * Cell;
+                int groupWidth = (maxX - minX + 1) * Cell;
+                int groupHeight = (maxY - minY + 1) * Cell;
                 // Drops groups under MinSide pixels on either side, and sparse groups that fill
                 // less than a quarter of their cell bounding box.
-                if (ww < MinSide || wh < MinSide || count * 4 < (maxX - minX + 1) * (maxY - minY + 1))
+                if (groupWidth < MinSide || groupHeight < MinSide || count * 4 < (maxX - minX + 1) * (maxY - minY + 1))
                 {
                     continue;
                 }
                 // Adds a one-cell margin on every side, clipped to the image, before the group is
                 // split along its empty lines.
-                var r = Rectangle.Intersect(new Rectangle(minX * Cell - Cell, minY * Cell - Cell, ww + 2 * Cell, wh + 2 * Cell), new Rectangle(0, 0, w, h));
+                var r = Rectangle.Intersect(new Rectangle(minX * Cell - Cell, minY * Cell - Cell, groupWidth + 2 * Cell, groupHeight + 2 * Cell), new Rectangle(0, 0, w, h));
                 Cut(d, r, 0, pictures);
             }
 
@@ -300,8 +300,8 @@ namespace Blocker.Agent
                 int limit = Math.Max(Cell, (vertical ? r.Height : r.Width) / 3);
                 for (int i = 0; i < limit; i++)
                 {
-                    var strip = Strip(ref r, side);
-                    if (!Free(strip, ref r, W, H, self, all) || !FlatStrip(d, strip, vertical, isPage))
+                    var strip = Strip(r, side);
+                    if (!Free(strip, W, H, self, all) || !FlatStrip(d, strip, vertical, isPage))
                     {
                         break;
                     }
@@ -310,8 +310,8 @@ namespace Blocker.Agent
                 // Then add up to six more lines as a margin, whatever their colour.
                 for (int i = 0; i < 6; i++)
                 {
-                    var strip = Strip(ref r, side);
-                    if (!Free(strip, ref r, W, H, self, all))
+                    var strip = Strip(r, side);
+                    if (!Free(strip, W, H, self, all))
                     {
                         break;
                     }
@@ -321,7 +321,7 @@ namespace Blocker.Agent
             return r;
         }
 
-        private static Rectangle Strip(ref Rectangle r, int side)
+        private static Rectangle Strip(Rectangle r, int side)
         {
             switch (side)
             {
@@ -333,7 +333,7 @@ namespace Blocker.Agent
         }
 
         /// <summary>A strip may not leave the image and may not reach into another picture.</summary>
-        private static bool Free(Rectangle st, ref Rectangle self_r, int W, int H, int self, List<Rectangle> all)
+        private static bool Free(Rectangle st, int W, int H, int self, List<Rectangle> all)
         {
             // Strips that touch the image edge are refused here, so the pointer arithmetic in
             // FlatStrip stays inside the bitmap.
@@ -400,10 +400,10 @@ namespace Blocker.Agent
         {
             foreach (var row in Runs(d, r, true))
             {
-                var band = new Rectangle(r.X, row.Item1, r.Width, row.Item2 - row.Item1);
+                var band = new Rectangle(r.X, row.From, r.Width, row.To - row.From);
                 foreach (var col in Runs(d, band, false))
                 {
-                    var cell = new Rectangle(col.Item1, band.Y, col.Item2 - col.Item1, band.Height);
+                    var cell = new Rectangle(col.From, band.Y, col.To - col.From, band.Height);
                     // Recursion stops when a cut returns the same rectangle it was given, or at
                     // depth 4. Either way the part is recorded as found.
                     if (cell == r || depth >= 4)
@@ -418,9 +418,9 @@ namespace Blocker.Agent
             }
         }
 
-        private static unsafe List<(int, int)> Runs(BitmapData d, Rectangle r, bool rowsNotColumns)
+        private static unsafe List<(int From, int To)> Runs(BitmapData d, Rectangle r, bool rowsNotColumns)
         {
-            var runs = new List<(int, int)>();
+            var runs = new List<(int From, int To)>();
             int outer = rowsNotColumns ? r.Height : r.Width;
             int start = rowsNotColumns ? r.Y : r.X;
             byte* basePtr = (byte*)d.Scan0;
@@ -452,10 +452,10 @@ namespace Blocker.Agent
                 }
                 else
                 {
-                    byte* b0 = basePtr + (long)r.Y * stride + (r.X + i) * 3;
-                    int cb = b0[0];
-                    int cg = b0[1];
-                    int cr = b0[2];
+                    byte* top = basePtr + (long)r.Y * stride + (r.X + i) * 3;
+                    int cb = top[0];
+                    int cg = top[1];
+                    int cr = top[2];
                     for (int py = 2; py < r.Height; py += 2)
                     {
                         byte* p = basePtr + (long)(r.Y + py) * stride + (r.X + i) * 3;
@@ -535,7 +535,7 @@ namespace Blocker.Agent
         /// <summary>Share of pixels, sampled on a 32 by 24 grid, that look like skin.</summary>
         public static unsafe float SkinShare(BitmapData d, Rectangle r)
         {
-            int sk = 0;
+            int skin = 0;
             byte* basePtr = (byte*)d.Scan0;
             for (int gy = 0; gy < 24; gy++)
             {
@@ -547,11 +547,11 @@ namespace Blocker.Agent
                     byte* p = row + (r.Left + (int)(((gx + 0.5) * r.Width) / 32.0)) * 3;
                     if (IsSkin(p[2], p[1], p[0]))
                     {
-                        sk++;
+                        skin++;
                     }
                 }
             }
-            return (float)sk / (24 * 32);
+            return (float)skin / (24 * 32);
         }
 
         public static bool IsSkin(int R, int G, int B)

@@ -1,5 +1,6 @@
 using System.Windows.Automation;
 using System.Text.RegularExpressions;
+using Blocker.Core;
 
 namespace Blocker.Agent;
 
@@ -46,7 +47,7 @@ internal sealed class TelegramGuard
             {
                 // The guard does nothing unless keyword blocking is on. The thread keeps looping
                 // either way, so switching keywords back on takes effect within one tick.
-                if (!_state.Enabled("keywords")) continue;
+                if (!_state.Enabled(Settings.Keywords)) continue;
                 var hwnd = Native.GetForegroundWindow();
                 if (hwnd == IntPtr.Zero) continue;
                 if (!IsTelegram(Native.ProcessName(hwnd), Native.Title(hwnd))) continue;
