@@ -17,14 +17,14 @@ int Install()
     if (payload == null) { Fail("This installer has no payload. Build it with build.ps1."); return 1; }
 
     // 1. If an existing install may not be replaced, update it in place instead
-    if (!Refusal(out var refusal))
+    if (!MayReplace(out var refusal))
         return RemoteUpdate(asm, payload, refusal);
 
     // 2. Stop and kill
     Step("Stopping old version (if any)");
     // The watchdog is stopped first so it cannot restart the guard. The 2.5 s pause lets both stop
     // before any remaining processes are killed.
-    foreach (var s in new[] { "TeltaTecWatchdog", "TeltaTecGuard" }) Shell("sc.exe", $"stop {s}");
+    foreach (var s in new[] { "TeltaTecWatchdog", Paths.ServiceName }) Shell("sc.exe", $"stop {s}");
     Thread.Sleep(2500);
     foreach (var p in Process.GetProcessesByName("TeltaTec")
         .Concat(Process.GetProcessesByName("TeltaTec.Agent"))
@@ -75,7 +75,7 @@ int Install()
     var guardExe = Path.Combine(InstallDir, "TeltaTec.Guard.exe");
     foreach (var (name, arg, disp) in new[]
     {
-        ("TeltaTecGuard", "", "TeltaTec Guard"),
+        (Paths.ServiceName, "", "TeltaTec Guard"),
         ("TeltaTecWatchdog", " --watchdog", "TeltaTec Watchdog"),
     })
     {
@@ -133,7 +133,7 @@ int Install()
 
     // 8. Start
     Step("Starting protection");
-    Shell("sc.exe", "start TeltaTecGuard");
+    Shell("sc.exe", "start " + Paths.ServiceName);
     Shell("sc.exe", "start TeltaTecWatchdog");
     Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
 
@@ -147,11 +147,11 @@ int Uninstall()
 {
     Console.WriteLine("\n  TeltaTec Blocker — Uninstall\n  ------------------------------");
     // Exit code 2 marks a refusal, as opposed to 1 for a failure.
-    if (!Refusal(out var refusal)) { Fail(refusal); return 2; }
+    if (!MayReplace(out var refusal)) { Fail(refusal); return 2; }
 
     Step("Stopping protection");
     var guardExe = Path.Combine(InstallDir, "TeltaTec.Guard.exe");
-    foreach (var s in new[] { "TeltaTecWatchdog", "TeltaTecGuard" }) Shell("sc.exe", $"stop {s}");
+    foreach (var s in new[] { "TeltaTecWatchdog", Paths.ServiceName }) Shell("sc.exe", $"stop {s}");
     Thread.Sleep(2500);
     foreach (var p in Process.GetProcessesByName("TeltaTec")
         .Concat(Process.GetProcessesByName("TeltaTec.Agent"))
@@ -163,7 +163,7 @@ int Uninstall()
     if (File.Exists(guardExe)) Shell(guardExe, "--cleanup");
 
     Step("Removing services and entries");
-    foreach (var s in new[] { "TeltaTecWatchdog", "TeltaTecGuard" })
+    foreach (var s in new[] { "TeltaTecWatchdog", Paths.ServiceName })
     {
         Shell("sc.exe", $"delete {s}");
         foreach (var safe in new[] { "Minimal", "Network" })
@@ -213,16 +213,16 @@ static void Fail(string s)
     var psi = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
     using var p = Process.Start(psi)!;
     // stdout is read to the end before stderr, and both are returned together as one string.
-    var stdout = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+    var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
     p.WaitForExit(60000);
-    return (p.ExitCode, stdout);
+    return (p.ExitCode, output);
 }
 
 PipeResponse? Pipe(PipeRequest r)
 {
     try
     {
-        using var pipe = new NamedPipeClientStream(".", "TeltaTecBlockerPipe", PipeDirection.InOut);
+        using var pipe = new NamedPipeClientStream(".", Paths.PipeName, PipeDirection.InOut);
         pipe.Connect(3000);
         var data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(r, Signing.Json) + "\n");
         pipe.Write(data); pipe.Flush();
@@ -235,17 +235,17 @@ PipeResponse? Pipe(PipeRequest r)
     catch { return null; }
 }
 
-bool GuardExists() => Shell("sc.exe", "query TeltaTecGuard").Code == 0;
+bool GuardExists() => Shell("sc.exe", "query " + Paths.ServiceName).Code == 0;
 
 // True when this installer may remove/replace the app right now.
-bool Refusal(out string reason)
+bool MayReplace(out string reason)
 {
     reason = "";
     // Without the Guard service there is nothing to protect, so replacing or removing is allowed.
     if (!GuardExists()) return true;                          // nothing installed
-    var r = Pipe(new PipeRequest { Cmd = "state" });
+    var r = Pipe(new PipeRequest { Cmd = PipeCommands.State });
     // One retry: start the service and give it 4 s to open its pipe before asking again.
-    if (r?.State == null) { Shell("sc.exe", "start TeltaTecGuard"); Thread.Sleep(4000); r = Pipe(new PipeRequest { Cmd = "state" }); }
+    if (r?.State == null) { Shell("sc.exe", "start " + Paths.ServiceName); Thread.Sleep(4000); r = Pipe(new PipeRequest { Cmd = PipeCommands.State }); }
     if (r?.State == null)
     {
         // Unreachable service: unknown. If there are traces of an install, treat it as protected.
@@ -268,8 +268,8 @@ bool Refusal(out string reason)
 // service receives the payload with its signature and installs it.
 int RemoteUpdate(Assembly asm, Stream payload, string refusal)
 {
-    var r = Pipe(new PipeRequest { Cmd = "state" });
-    // Re-query instead of trusting the earlier Refusal check, so an update is only sent when the
+    var r = Pipe(new PipeRequest { Cmd = PipeCommands.State });
+    // Re-query instead of trusting the earlier MayReplace check, so an update is only sent when the
     // service itself reports protection ON. A missing or OFF answer fails with the refusal text.
     if (r?.State == null || !r.State.UninstallProtected) { Fail(refusal); return 2; } // never guess
     string? sig = null;
@@ -292,7 +292,7 @@ int RemoteUpdate(Assembly asm, Stream payload, string refusal)
         Version? hintVersion; using (var fs = File.OpenRead(zipPath)) hintVersion = UpdatePackage.ReadVersion(fs);
 
         Step("Asking the protection service to check and install it");
-        var resp = Pipe(new PipeRequest { Cmd = "update", Text = zipPath, Token = sig });
+        var resp = Pipe(new PipeRequest { Cmd = PipeCommands.Update, Text = zipPath, Token = sig });
         if (resp == null) { Fail("The protection service did not answer. Restart your PC and run this again."); return 1; }
         if (!resp.Ok)
         {
@@ -310,7 +310,7 @@ int RemoteUpdate(Assembly asm, Stream payload, string refusal)
         while (DateTime.UtcNow < deadline)
         {
             Thread.Sleep(2500);
-            var s = Pipe(new PipeRequest { Cmd = "state" })?.State;
+            var s = Pipe(new PipeRequest { Cmd = PipeCommands.State })?.State;
             if (s == null) { sawAway = true; continue; }                 // service restarting
             // Success needs the service to report the payload's own version, plus proof that it
             // actually reinstalled: either it dropped off the pipe at least once, or its version
@@ -336,9 +336,9 @@ int RemoteUpdate(Assembly asm, Stream payload, string refusal)
 
 Console.OutputEncoding = Encoding.UTF8;
 Console.Title = "TeltaTec Blocker Setup";
-return ReturnCode(args);
+return Run(args);
 
-int ReturnCode(string[] args)
+int Run(string[] args)
 {
     int code;
     // Any exception becomes exit code 1 after its message is printed.
