@@ -80,7 +80,7 @@ public partial class App : System.Windows.Application
         // one ShowMain on the UI thread.
         new Thread(() =>
         {
-            while (true) { showSignal.WaitOne(); Dispatcher.BeginInvoke((Action)ShowMain); }
+            while (true) { showSignal.WaitOne(); Dispatcher.BeginInvoke(ShowMain); }
         })
         { IsBackground = true, Name = "ShowSignal" }.Start();
 
@@ -112,8 +112,8 @@ public partial class App : System.Windows.Application
     {
         if (_main == null) return;
         _main.Show();
-        if (_main.WindowState == System.Windows.WindowState.Minimized)
-            _main.WindowState = System.Windows.WindowState.Normal;
+        if (_main.WindowState == WindowState.Minimized)
+            _main.WindowState = WindowState.Normal;
         // Reliable front-push: a brief TopMost
         // flip lets the shell grant foreground focus to our window.
         _main.Topmost = true;
@@ -126,7 +126,7 @@ public partial class App : System.Windows.Application
     {
         var theme = UserPrefs.Load().Theme;
         var uri = new Uri(theme == "dark" ? "Themes/Dark.xaml" : "Themes/Light.xaml", UriKind.Relative);
-        var dict = new System.Windows.ResourceDictionary { Source = uri };
+        var dict = new ResourceDictionary { Source = uri };
         // Clearing first keeps only one theme dictionary merged, so switching themes does not
         // stack old brushes.
         Resources.MergedDictionaries.Clear();

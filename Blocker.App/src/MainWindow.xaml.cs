@@ -203,7 +203,7 @@ public partial class MainWindow : Window
     {
         var what = r.Setting switch
         {
-            "shortform" => T("group.shortform"), "accessibility" => T("group.accessibility"),
+            ServerGroups.ShortForm => T("group.shortform"), ServerGroups.Accessibility => T("group.accessibility"),
             Settings.Uninstall => T("set.uninstall.btn"), _ => r.Reason,
         };
         var when = Ago(r.CreatedUtc) + (r.Count > 1 ? " · " + string.Format(T("req.times"), r.Count) : "");
@@ -221,8 +221,8 @@ public partial class MainWindow : Window
         var box = Stack();
         Fill(box, new PipeRequest { Cmd = PipeCommands.Partner, Text = PipeCommands.PartnerGet }, a => a.Partner switch
         {
-            { Status: "Active" or "Pending" } d => [
-                Text(T(d.Status == "Active" ? "partner.active" : "partner.pending"), 12, brush: "Ok"),
+            { Status: PartnerStatus.Active or PartnerStatus.Pending } d => [
+                Text(T(d.Status == PartnerStatus.Active ? "partner.active" : "partner.pending"), 12, brush: "Ok"),
                 Text(d.PartnerEmail ?? "", 16, true), Text(T("partner.server"), 12, brush: "Muted")],
             { UsingDefaultPartner: true } d => [Text(T("partner.default")), Text(d.DefaultPartnerEmail ?? "", bold: true)],
             _ when premium => [Text(T("partner.none")), Btn(T("partner.add.btn"), AddPartner, primary: true)],

@@ -221,10 +221,9 @@ public partial class WebLoginWindow : Window
         var dlg = await w.Web.CoreWebView2.ExecuteScriptAsync(
             "(function(){var d=document.querySelector('.swal2-popup,.modal.show,[role=dialog],.cdk-overlay-pane');return d?d.innerText.slice(0,300):''})()");
         var pop = string.Join(" | ", popups);
-        var dlgTxt = dlg;
         var info = await w.Web.CoreWebView2.ExecuteScriptAsync(
             "JSON.stringify({url:location.href,title:document.title,buttons:[].slice.call(document.querySelectorAll('button,a,div[role=button]')).map(function(e){return (e.innerText||e.getAttribute('aria-label')||'').trim().slice(0,40)}).filter(Boolean).slice(0,25)})");
-        var result = "popups=" + pop + " dialog=" + dlgTxt + " ::: " + info;
+        var result = "popups=" + pop + " dialog=" + dlg + " ::: " + info;
         w.Close();
         return result;
     }

@@ -65,7 +65,7 @@ public partial class BrandDialog : Window
         DialogKind kind, string? primary, string? secondary, string? detail)
     {
         // Placed far off-screen so it can be laid out and rendered without appearing to the user.
-        var w = new BrandDialog(title, message, kind, primary ?? null!, secondary, detail)
+        var w = new BrandDialog(title, message, kind, primary!, secondary, detail)
         {
             WindowStartupLocation = WindowStartupLocation.Manual,
             Left = -3000, Top = 0
