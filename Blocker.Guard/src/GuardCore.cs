@@ -15,11 +15,11 @@ public sealed class GuardCore
     private LustServer _server;
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(25) };
     private readonly SemaphoreSlim _syncLock = new(1, 1);
-    private PersistedData _d;
+    private PersistedData _data;
     private readonly LinkedList<string> _activity = new();
     public AppConfig Config => _cfg; // re-reads when config.json changes (live server switching)
     private MonotonicClock _clock;
-    public string DeviceId => _d.DeviceId;
+    public string DeviceId => _data.DeviceId;
     public KeywordMatcher Matcher { get; private set; }
     private volatile bool _protectionsDirty = true;
 
@@ -34,11 +34,11 @@ public sealed class GuardCore
             || (apiUri.Scheme != "https" && !apiUri.IsLoopback))
             throw new InvalidOperationException("LustApiBase must be https (or localhost for development).");
         _server = new LustServer(_http, _cfg.LustApiBase);
-        _d = Load();
-        _clock = new MonotonicClock(_d.LastSeenUtc);
+        _data = Load();
+        _clock = new MonotonicClock(_data.LastSeenUtc);
         // Seeds only when no default list was persisted; a missing or bad keywords.default.json
         // leaves it empty and it is tried again on the next start.
-        if (_d.DefaultKeywords.Count == 0) SeedDefaultKeywords();
+        if (_data.DefaultKeywords.Count == 0) SeedDefaultKeywords();
         Matcher = BuildMatcher();
     }
 
@@ -59,10 +59,10 @@ public sealed class GuardCore
     {
         // The monotonic clock's last seen time is persisted so a clock set back after a restart
         // can still be detected.
-        _d.LastSeenUtc = _clock.LastSeenUtc;
+        _data.LastSeenUtc = _clock.LastSeenUtc;
         try
         {
-            SecureStore.WriteString(Paths.Settings, JsonSerializer.Serialize(_d, Signing.Json));
+            SecureStore.WriteString(Paths.Settings, JsonSerializer.Serialize(_data, Signing.Json));
         }
         catch (UnauthorizedAccessException ex) { _log.Warning(ex, "Settings could not be saved (will retry)"); }
         catch (IOException ex) { _log.Warning(ex, "Settings could not be saved (will retry)"); }
@@ -74,7 +74,7 @@ public sealed class GuardCore
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(
                 Path.Combine(AppContext.BaseDirectory, "keywords.default.json")));
-            _d.DefaultKeywords = doc.RootElement.GetProperty("keywords")
+            _data.DefaultKeywords = doc.RootElement.GetProperty("keywords")
                 .EnumerateArray().Select(x => x.GetString()!).Where(x => !string.IsNullOrWhiteSpace(x)).ToList();
             Save();
         }
@@ -82,9 +82,9 @@ public sealed class GuardCore
     }
 
     private KeywordMatcher BuildMatcher() => new(
-        KeywordMatcher.WithoutEverydayWords(_d.DefaultKeywords)
+        KeywordMatcher.WithoutEverydayWords(_data.DefaultKeywords)
             .Concat(KeywordMatcher.ExtraKeywords)
-            .Concat(_d.UserKeywords.Select(k => k.Keyword)));
+            .Concat(_data.UserKeywords.Select(k => k.Keyword)));
 
     public IEnumerable<string> Blocklist()
     {
@@ -99,14 +99,14 @@ public sealed class GuardCore
     /// Premium decides the lock once an account snapshot exists; before any sync has stored one,
     /// merely holding a token counts as locked.
     /// </summary>
-    public bool IsLocked { get { lock (_gate) return _d.Snapshot?.IsPremium ?? Token != null; } }
-    public bool UninstallProtected { get { lock (_gate) return UninstallPolicy.IsProtected(_d.Snapshot, Token != null, _d.UninstallProtectLocal); } }
+    public bool IsLocked { get { lock (_gate) return _data.Snapshot?.IsPremium ?? Token != null; } }
+    public bool UninstallProtected { get { lock (_gate) return UninstallPolicy.IsProtected(_data.Snapshot, Token != null, _data.UninstallProtectLocal); } }
     public bool UninstallUnlocked => !UninstallProtected;
 
     public bool IsEnabled(string setting)
-    { lock (_gate) return _d.Toggles.GetValueOrDefault(setting, true); }
+    { lock (_gate) return _data.Toggles.GetValueOrDefault(setting, true); }
     public Dictionary<string, bool> TogglesSnapshot()
-    { lock (_gate) return new Dictionary<string, bool>(_d.Toggles); }
+    { lock (_gate) return new Dictionary<string, bool>(_data.Toggles); }
     public DateTime Now() { lock (_gate) return _clock.NowUtc(); }
 
     private void Activity(string text)
@@ -123,7 +123,7 @@ public sealed class GuardCore
     {
         lock (_gate)
         {
-            var a = _d.Snapshot;
+            var a = _data.Snapshot;
             return new GuardState
             {
                 Version = UpdatePackage.InstalledVersion(AppContext.BaseDirectory).ToString(),
@@ -132,10 +132,10 @@ public sealed class GuardCore
                 PackageId = a?.PackageId, IsPremium = a?.IsPremium ?? false,
                 StateFresh = a != null && DateTime.UtcNow - a.SyncedUtc < TimeSpan.FromMinutes(10),
                 PartnerEmail = a?.PartnerEmail,
-                Toggles = new Dictionary<string, bool>(_d.Toggles),
+                Toggles = new Dictionary<string, bool>(_data.Toggles),
                 Keywords = [.. Matcher.Keywords],
-                UserKeywords = _d.UserKeywords.Select(k => k.Keyword).ToList(),
-                BlockedToday = _d.BlockedByDay.GetValueOrDefault(DateTime.Now.ToString("yyyy-MM-dd")),
+                UserKeywords = _data.UserKeywords.Select(k => k.Keyword).ToList(),
+                BlockedToday = _data.BlockedByDay.GetValueOrDefault(DateTime.Now.ToString("yyyy-MM-dd")),
                 OfflineUntilUtc = null,
                 LastSyncUtc = a?.SyncedUtc,
                 UninstallUnlocked = UninstallUnlocked,
@@ -154,7 +154,7 @@ public sealed class GuardCore
 
         lock (_gate)
         {
-            var existing = _d.Snapshot;
+            var existing = _data.Snapshot;
             // A premium lock is bound to one UserId; signing in as someone else is refused before
             // the new token overwrites the old one.
             if (existing != null && existing.IsPremium && existing.UserId != account.UserId)
@@ -168,7 +168,7 @@ public sealed class GuardCore
                 _log.Error(ex, "Session could not be saved");
                 return Fail("Could not save the sign-in on this PC. Please restart the PC and try again.");
             }
-            _d.Snapshot = account;
+            _data.Snapshot = account;
             _clock.Observe(DateTime.UtcNow);
             Save();
             Activity("Signed in as " + account.Email + (account.IsPremium ? " (Premium)" : ""));
@@ -193,7 +193,7 @@ public sealed class GuardCore
                 _log.Error(ex, "Session could not be removed");
                 return Fail("Could not sign out on this PC. Please restart the PC and try again.");
             }
-            _d.Snapshot = null;
+            _data.Snapshot = null;
             // Signed out, the data folder lock is no longer needed; the next round lifts it.
             _protectionsDirty = true;
             Save();
@@ -271,15 +271,15 @@ public sealed class GuardCore
             (string, List<string>)? defaults = null;
             // Default keywords are fetched at most every 12 hours; DefaultKeywordsFetchedUtc is
             // only updated when a non-empty list arrives.
-            if (DateTime.UtcNow - _d.DefaultKeywordsFetchedUtc > TimeSpan.FromHours(12))
+            if (DateTime.UtcNow - _data.DefaultKeywordsFetchedUtc > TimeSpan.FromHours(12))
                 defaults = await _server.GetDefaultKeywordsAsync(token);
 
             // Work through changes that were approved while we were offline.
             string[] pending;
-            lock (_gate) pending = _d.PendingEnable.ToArray();
+            lock (_gate) pending = _data.PendingEnable.ToArray();
             foreach (var group in pending)
             {
-                try { await _server.SetGroupAsync(token, group, true); lock (_gate) _d.PendingEnable.Remove(group); }
+                try { await _server.SetGroupAsync(token, group, true); lock (_gate) _data.PendingEnable.Remove(group); }
                 catch (ApiException ex) when (ex.Status != 401) { }
             }
             // Re-read after sending pending enables so Apply mirrors flags that include them
@@ -305,9 +305,9 @@ public sealed class GuardCore
     private void Apply(AccountSnapshot snap, List<ServerKeyword>? keywords,
         (string version, List<string> words)? defaults)
     {
-        var before = _d.Snapshot;
+        var before = _data.Snapshot;
         _clock.Observe(snap.SyncedUtc);
-        _d.Snapshot = snap;
+        _data.Snapshot = snap;
 
         // With no previous snapshot, before?.IsPremium is null, so the first sync always logs the
         // plan.
@@ -317,25 +317,25 @@ public sealed class GuardCore
         // Server flags are mirrored into the toggles only for premium; a plain account keeps its
         // local choices.
         if (snap is { IsPremium: true, Flags: { } flags })
-            foreach (var name in ServerSync.MirrorFlags(_d.Toggles, flags))
-                Activity($"{name} turned {(_d.Toggles[name] ? "on" : "off")} (server)");
+            foreach (var name in ServerSync.MirrorFlags(_data.Toggles, flags))
+                Activity($"{name} turned {(_data.Toggles[name] ? "on" : "off")} (server)");
 
         var changed = false;
         // An empty defaults list is ignored so a bad server reply can't strip the built-in
         // keywords.
         if (defaults is { } d && d.words.Count > 0)
         {
-            _d.DefaultKeywords = d.words;
-            _d.DefaultKeywordsVersion = d.version;
-            _d.DefaultKeywordsFetchedUtc = DateTime.UtcNow;
+            _data.DefaultKeywords = d.words;
+            _data.DefaultKeywordsVersion = d.version;
+            _data.DefaultKeywordsFetchedUtc = DateTime.UtcNow;
             changed = true;
         }
         // Compared by keyword text in order, so the matcher is rebuilt only when the user list
         // really changed.
         if (keywords != null
-            && !keywords.Select(k => k.Keyword).SequenceEqual(_d.UserKeywords.Select(k => k.Keyword)))
+            && !keywords.Select(k => k.Keyword).SequenceEqual(_data.UserKeywords.Select(k => k.Keyword)))
         {
-            _d.UserKeywords = keywords;
+            _data.UserKeywords = keywords;
             changed = true;
         }
         if (changed) Matcher = BuildMatcher();
@@ -343,11 +343,11 @@ public sealed class GuardCore
         // Set on every sync so the next ApplyProtectionsIfNeeded re-checks locks even when nothing
         // here changed, e.g. after premium ends.
         _protectionsDirty = true; // re-check folder lock even when the flags didn't change
-        foreach (var resolved in ServerSync.ResolveRequests(_d.Requests, snap.Flags, keywords, DateTime.UtcNow))
+        foreach (var resolved in ServerSync.ResolveRequests(_data.Requests, snap.Flags, keywords, DateTime.UtcNow))
             Activity($"Your partner approved: {resolved.Label}");
         // Keeps the 100 newest requests by Id, since Ids come from the increasing NextRequestId.
-        if (_d.Requests.Count > 100)
-            _d.Requests = _d.Requests.OrderByDescending(r => r.Id).Take(100).ToList();
+        if (_data.Requests.Count > 100)
+            _data.Requests = _data.Requests.OrderByDescending(r => r.Id).Take(100).ToList();
         Save();
     }
 
@@ -357,20 +357,20 @@ public sealed class GuardCore
         var token = Token;
         // Same rule as IsLocked: with no snapshot yet, a stored token alone makes the change go
         // through the premium path.
-        bool premium; lock (_gate) premium = _d.Snapshot?.IsPremium ?? token != null;
+        bool premium; lock (_gate) premium = _data.Snapshot?.IsPremium ?? token != null;
 
         if (premium)
         {
             if (!on) return Needs();
             try { if (token != null) await _server.SetGroupAsync(token, ServerGroups.Uninstall, true); }
             catch (ApiException ex) when (ex.Status != 401)
-            { lock (_gate) _d.PendingEnable.Add(ServerGroups.Uninstall); }
+            { lock (_gate) _data.PendingEnable.Add(ServerGroups.Uninstall); }
             lock (_gate) { Activity("Uninstall protection turned on"); Save(); }
             await SyncAsync();
         }
         else
         {
-            lock (_gate) { _d.UninstallProtectLocal = on; _protectionsDirty = true; Save(); Activity("Uninstall protection turned " + (on ? "on" : "off")); }
+            lock (_gate) { _data.UninstallProtectLocal = on; _protectionsDirty = true; Save(); Activity("Uninstall protection turned " + (on ? "on" : "off")); }
         }
         return Ok();
     }
@@ -382,11 +382,11 @@ public sealed class GuardCore
         var group = ServerGroups.GroupOf(setting);
         var token = Token;
         bool premium;
-        lock (_gate) premium = _d.Snapshot?.IsPremium ?? token != null;
+        lock (_gate) premium = _data.Snapshot?.IsPremium ?? token != null;
 
         if (!premium) // plain account / offline
         {
-            lock (_gate) { _d.Toggles[setting] = on; Save(); Activity(setting + " turned " + (on ? "on" : "off")); }
+            lock (_gate) { _data.Toggles[setting] = on; Save(); Activity(setting + " turned " + (on ? "on" : "off")); }
             return Ok();
         }
 
@@ -395,10 +395,10 @@ public sealed class GuardCore
         if (!on) return Needs(); // turning off is always a request under premium
 
         // turning ON is instant; the server change follows (or the next sync repairs it)
-        lock (_gate) foreach (var s in ServerGroups.Members(group)) _d.Toggles[s] = true;
+        lock (_gate) foreach (var s in ServerGroups.Members(group)) _data.Toggles[s] = true;
         try { if (token != null) await _server.SetGroupAsync(token, group, true); }
         catch (ApiException ex) when (ex.Status != 401)
-        { lock (_gate) _d.PendingEnable.Add(group); }
+        { lock (_gate) _data.PendingEnable.Add(group); }
         lock (_gate) { Save(); Activity(group + " turned on"); }
         await SyncAsync();
         return Ok();
@@ -416,9 +416,9 @@ public sealed class GuardCore
         {
             // A repeated request for the same pending group bumps SendCount instead of adding a
             // second entry.
-            var dup = _d.Requests.FirstOrDefault(r => r.Group == group && r.Status == RequestStatus.Pending);
+            var dup = _data.Requests.FirstOrDefault(r => r.Group == group && r.Status == RequestStatus.Pending);
             if (dup != null) dup.SendCount++;
-            else _d.Requests.Add(new LocalRequest { Id = _d.NextRequestId++, Group = group,
+            else _data.Requests.Add(new LocalRequest { Id = _data.NextRequestId++, Group = group,
                 Label = GroupLabel(group), CreatedUtc = DateTime.UtcNow });
             Save(); Activity("Request sent to your partner: " + GroupLabel(group));
         }
@@ -462,10 +462,10 @@ public sealed class GuardCore
         ServerKeyword? kw; bool premium;
         lock (_gate)
         {
-            kw = _d.UserKeywords.FirstOrDefault(k => KeywordMatcher.Hash(k.Keyword) == hash);
+            kw = _data.UserKeywords.FirstOrDefault(k => KeywordMatcher.Hash(k.Keyword) == hash);
             // Without a stored snapshot this assumes premium, so a keyword can't be deleted
             // directly until a sync has shown the plan is not premium.
-            premium = _d.Snapshot?.IsPremium ?? true;
+            premium = _data.Snapshot?.IsPremium ?? true;
         }
         // Only user keywords can be found by hash here; a hash not in UserKeywords is reported as
         // built-in.
@@ -489,7 +489,7 @@ public sealed class GuardCore
         var token = Token;
         if (token == null) return Fail("Please sign in first.");
         ServerKeyword? kw;
-        lock (_gate) kw = _d.UserKeywords.FirstOrDefault(k => KeywordMatcher.Hash(k.Keyword) == hash);
+        lock (_gate) kw = _data.UserKeywords.FirstOrDefault(k => KeywordMatcher.Hash(k.Keyword) == hash);
         if (kw == null) return Fail("This is one of TeltaTec's built-in keywords. It can't be deleted here.");
         try
         {
@@ -501,10 +501,10 @@ public sealed class GuardCore
         }
         lock (_gate)
         {
-            var dup = _d.Requests.FirstOrDefault(r => r.Group == "keyword" && r.KeywordId == kw.Id
+            var dup = _data.Requests.FirstOrDefault(r => r.Group == "keyword" && r.KeywordId == kw.Id
                                                       && r.Status == RequestStatus.Pending);
             if (dup != null) dup.SendCount++;
-            else _d.Requests.Add(new LocalRequest { Id = _d.NextRequestId++, Group = "keyword", KeywordId = kw.Id, Label = "Delete keyword", CreatedUtc = DateTime.UtcNow });
+            else _data.Requests.Add(new LocalRequest { Id = _data.NextRequestId++, Group = "keyword", KeywordId = kw.Id, Label = "Delete keyword", CreatedUtc = DateTime.UtcNow });
             Save(); Activity("Request sent to your partner: delete a keyword");
         }
         return Ok();
@@ -521,7 +521,7 @@ public sealed class GuardCore
                 // The email argument is discarded so this call always enrolls the partner for the
                 // signed-in account.
                 email = null; // the guard's own scope is always the signed-in user
-                bool already; lock (_gate) already = _d.Snapshot?.HasBlockerRow ?? false;
+                bool already; lock (_gate) already = _data.Snapshot?.HasBlockerRow ?? false;
                 if (already) return Fail("A partner is already set up on your account.");
                 await _server.AddPartnerAsync(token, email);
             }
@@ -533,7 +533,7 @@ public sealed class GuardCore
         }
         lock (_gate)
         {
-            var snap = _d.Snapshot;
+            var snap = _data.Snapshot;
             return new PipeResponse { Ok = true, Partner = new PartnerDto
                 { Status = snap?.HasBlockerRow == true ? PartnerStatus.Active : PartnerStatus.None,
                   PartnerEmail = snap?.PartnerEmail } };
@@ -546,7 +546,7 @@ public sealed class GuardCore
             return new PipeResponse
             {
                 Ok = true,
-                Requests = _d.Requests.OrderByDescending(r => r.Id).Select(r => new ChangeRequestDto
+                Requests = _data.Requests.OrderByDescending(r => r.Id).Select(r => new ChangeRequestDto
                 {
                     Id = r.Id, Setting = r.Group, Reason = r.Label, Status = r.Status,
                     CreatedUtc = r.CreatedUtc, DecidedUtc = r.DecidedUtc,
@@ -560,10 +560,10 @@ public sealed class GuardCore
         lock (_gate)
         {
             var today = DateTime.Now.ToString("yyyy-MM-dd");
-            _d.BlockedByDay[today] = _d.BlockedByDay.GetValueOrDefault(today) + 1;
+            _data.BlockedByDay[today] = _data.BlockedByDay.GetValueOrDefault(today) + 1;
             // Keeps at most 30 days; the oldest key is the minimum because yyyy-MM-dd strings sort
             // by date.
-            if (_d.BlockedByDay.Count > 30) _d.BlockedByDay.Remove(_d.BlockedByDay.Keys.Min());
+            if (_data.BlockedByDay.Count > 30) _data.BlockedByDay.Remove(_data.BlockedByDay.Keys.Min());
         }
     }
 
